@@ -95,13 +95,13 @@ namespace APEWordAddInCommon
             }
         }
 
-        private void LoadFields()
+        private async void LoadFields()
         {
             try
             {
                 using (var client = this.CreateClient())
                 {
-                    var nodes = JsonConvert.DeserializeObject<List<APEFieldNode>>(client.DownloadString(this._settings.Server.TrimEnd('/') + "/fields"));
+                    var nodes = JsonConvert.DeserializeObject<List<APEFieldNode>>(await client.DownloadStringTaskAsync(this._settings.Server.TrimEnd('/') + "/fields"));
                     this._tree.Nodes.Clear();
                     this.AddNodes(this._tree.Nodes, nodes, null);
                 }

@@ -9,7 +9,7 @@ namespace APEWordAddIn15
 {
     public partial class ThisAddIn
     {
-        private readonly List<Word15Facade> _facades = new List<Word15Facade>();
+        internal readonly List<Word15Facade> _facades = new List<Word15Facade>();
 
         public ThisAddIn(Word.Application application)
         {
