@@ -27,39 +27,24 @@ namespace Microsoft.Office.Core
 
     public class CommandBars
     {
-        private readonly Word.Application _application;
+        internal Word.Application _application;
 
-        internal CommandBars(Word.Application application)
-        {
-            this._application = application;
-        }
-
-        public CommandBar this[string name] => new CommandBar(this._application);
+        public CommandBar this[string name] => new CommandBar { _application = this._application };
     }
 
     public class CommandBar
     {
-        private readonly Word.Application _application;
-
-        internal CommandBar(Word.Application application)
-        {
-            this._application = application;
-        }
+        internal Word.Application _application;
 
         public CommandBarControl FindControl(MsoControlType type, int id)
         {
-            return type == MsoControlType.msoControlSplitDropdown && id == 128 ? new CommandBarControl(this._application) : null;
+            return type == MsoControlType.msoControlSplitDropdown && id == 128 ? new CommandBarControl { _application = this._application } : null;
         }
     }
 
     public class CommandBarControl
     {
-        private readonly Word.Application _application;
-
-        internal CommandBarControl(Word.Application application)
-        {
-            this._application = application;
-        }
+        internal Word.Application _application;
 
         public string Caption => ("Undo " + this._application.ActiveDocument?._undo.LastOrDefault()?.Name).Trim();
         public int accChildCount => this._application.ActiveDocument?._undo.Count ?? 0;

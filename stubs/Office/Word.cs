@@ -42,8 +42,8 @@ namespace Microsoft.Office.Interop.Word
         public Application()
         {
             this.Documents = new Documents(this);
-            this.UndoRecord = new UndoRecord(this);
-            this.CommandBars = new CommandBars(this);
+            this.UndoRecord = new UndoRecord { _application = this };
+            this.CommandBars = new CommandBars { _application = this };
         }
 
         public event Action<Selection> WindowSelectionChange;
@@ -57,7 +57,7 @@ namespace Microsoft.Office.Interop.Word
         public string StatusBar { get; set; }
         public Document ActiveDocument => this._active;
         public Window ActiveWindow => this._active?.ActiveWindow;
-        public Selection Selection => this._active == null ? null : new Selection(this._active);
+        public Selection Selection => this._active == null ? null : new Selection { Document = this._active };
 
         internal void Opened(Document document, bool created)
         {
@@ -65,7 +65,7 @@ namespace Microsoft.Office.Interop.Word
             (created ? this.NewDocument : this.DocumentOpen)?.Invoke(document);
         }
 
-        internal void SelectionChanged(Document document) => this.WindowSelectionChange?.Invoke(new Selection(document));
+        internal void SelectionChanged(Document document) => this.WindowSelectionChange?.Invoke(new Selection { Document = document });
     }
 
     public class Documents : Items<Document>
@@ -105,12 +105,7 @@ namespace Microsoft.Office.Interop.Word
 
     public class Window
     {
-        private readonly Document _document;
-
-        internal Window(Document document)
-        {
-            this._document = document;
-        }
+        internal Document _document;
 
         public void SetFocus() => this._document._application._active = this._document;
     }
@@ -136,7 +131,7 @@ namespace Microsoft.Office.Interop.Word
             this._bold = text.Select(c => false).ToList();
             this._selection = this.Range(0, 0);
             this.FullName = fullName;
-            this.ActiveWindow = new Window(this);
+            this.ActiveWindow = new Window { _document = this };
             this.Variables = new Variables();
             this.MailMerge = new MailMerge();
         }
@@ -210,7 +205,7 @@ namespace Microsoft.Office.Interop.Word
                 int separator = this._text.IndexOf(FieldSeparator, begin), fieldEnd = this._text.IndexOf(FieldEnd, begin);
                 if (fieldEnd < end)
                 {
-                    yield return new Field(this.Range(begin + 1, separator), this.Range(separator + 1, fieldEnd));
+                    yield return new Field { Code = this.Range(begin + 1, separator), Result = this.Range(separator + 1, fieldEnd) };
                 }
             }
         }
@@ -229,7 +224,7 @@ namespace Microsoft.Office.Interop.Word
                         cellStart = i + 1;
                         break;
                     case CellEnd:
-                        yield return new Cell(this, table, row, column++, cellStart, i);
+                        yield return new Cell { _document = this, _table = table, RowIndex = row, ColumnIndex = column++, _start = cellStart, _end = i };
                         cellStart = i + 1;
                         break;
                     case RowEnd:
@@ -243,7 +238,7 @@ namespace Microsoft.Office.Interop.Word
 
         internal Items<Row> RowsOf(IEnumerable<Cell> cells) => new Items<Row>(cells
             .GroupBy(c => c._table * 10000 + c.RowIndex)
-            .Select(g => new Row(this, g.First()._start, g.Last()._end + 2))
+            .Select(g => new Row { _document = this, _start = g.First()._start, _end = g.Last()._end + 2 })
             .ToList());
     }
 
@@ -255,13 +250,8 @@ namespace Microsoft.Office.Interop.Word
 
     public class UndoRecord
     {
-        private readonly Application _application;
+        internal Application _application;
         internal UndoEntry _open;
-
-        internal UndoRecord(Application application)
-        {
-            this._application = application;
-        }
 
         public bool IsRecordingCustomRecord => this._open != null;
         public string CustomRecordName => this._open?.Name;
@@ -280,12 +270,7 @@ namespace Microsoft.Office.Interop.Word
 
     public class Selection
     {
-        internal Selection(Document document)
-        {
-            this.Document = document;
-        }
-
-        public Document Document { get; }
+        public Document Document { get; internal set; }
         public int Start => this.Document._selection.Start;
         public int End => this.Document._selection.End;
         public Range Range => this.Document.Range(this.Start, this.End);
@@ -304,7 +289,7 @@ namespace Microsoft.Office.Interop.Word
         public Document Document { get; }
         public int Start { get; private set; }
         public int End { get; private set; }
-        public Font Font => new Font(this);
+        public Font Font => new Font { _range = this };
         public Items<Field> Fields => new Items<Field>(this.Document.FieldsIn(this.Start, this.End).ToList());
         public Items<Cell> Cells => new Items<Cell>(this.TouchedCells().ToList());
         public Items<Row> Rows => this.Document.RowsOf(this.TouchedCells());
@@ -373,12 +358,7 @@ namespace Microsoft.Office.Interop.Word
 
     public class Font
     {
-        private readonly Range _range;
-
-        internal Font(Range range)
-        {
-            this._range = range;
-        }
+        internal Range _range;
 
         public int Bold
         {
@@ -402,14 +382,8 @@ namespace Microsoft.Office.Interop.Word
 
     public class Field
     {
-        internal Field(Range code, Range result)
-        {
-            this.Code = code;
-            this.Result = result;
-        }
-
-        public Range Code { get; }
-        public Range Result { get; }
+        public Range Code { get; internal set; }
+        public Range Result { get; internal set; }
         public WdFieldType Type => this.Code.Text.Trim().Split(' ')[0] == "MERGEFIELD" ? WdFieldType.wdFieldMergeField : WdFieldType.wdFieldEmpty;
     }
 
@@ -435,7 +409,7 @@ namespace Microsoft.Office.Interop.Word
 
         public Variable Add(string Name, string Value)
         {
-            var variable = new Variable(this._items) { Name = Name, Value = Value };
+            var variable = new Variable { _owner = this._items, Name = Name, Value = Value };
             this._items.Add(variable);
             return variable;
         }
@@ -443,12 +417,7 @@ namespace Microsoft.Office.Interop.Word
 
     public class Variable
     {
-        private readonly List<Variable> _owner;
-
-        internal Variable(List<Variable> owner)
-        {
-            this._owner = owner;
-        }
+        internal List<Variable> _owner;
 
         public string Name { get; internal set; }
         public string Value { get; set; }
@@ -511,15 +480,8 @@ namespace Microsoft.Office.Interop.Word
 
     public class Row
     {
-        private readonly Document _document;
-        private readonly int _start, _end;
-
-        internal Row(Document document, int start, int end)
-        {
-            this._document = document;
-            this._start = start;
-            this._end = end;
-        }
+        internal Document _document;
+        internal int _start, _end;
 
         public Range Range => this._document.Range(this._start, this._end);
 
@@ -528,21 +490,11 @@ namespace Microsoft.Office.Interop.Word
 
     public class Cell
     {
-        private readonly Document _document;
-        internal readonly int _table, _start, _end;
+        internal Document _document;
+        internal int _table, _start, _end;
 
-        internal Cell(Document document, int table, int row, int column, int start, int end)
-        {
-            this._document = document;
-            this._table = table;
-            this.RowIndex = row;
-            this.ColumnIndex = column;
-            this._start = start;
-            this._end = end;
-        }
-
-        public int RowIndex { get; }
-        public int ColumnIndex { get; }
+        public int RowIndex { get; internal set; }
+        public int ColumnIndex { get; internal set; }
         public Range Range => this._document.Range(this._start, this._end);
 
         public void Merge(Cell MergeTo)
