@@ -116,7 +116,7 @@ namespace Microsoft.Office.Interop.Word
         internal const char TableStart = '\u0002', CellEnd = '\u0007', RowEnd = '\u001e', TableEnd = '\u0003';
 
         internal readonly Application _application;
-        internal readonly List<Range> _ranges = new List<Range>();
+        internal readonly List<WeakReference<Range>> _ranges = new List<WeakReference<Range>>();
         internal readonly List<UndoEntry> _undo = new List<UndoEntry>();
         internal readonly List<bool> _bold;
         internal readonly Range _selection;
@@ -182,9 +182,12 @@ namespace Microsoft.Office.Interop.Word
             this._bold.RemoveRange(start, end - start);
             this._bold.InsertRange(start, text.Select(c => bold));
             this._boldAt = -1;
-            foreach (var range in this._ranges)
+            foreach (var reference in this._ranges.ToList())
             {
-                range.Moved(start, end, text.Length);
+                if (reference.TryGetTarget(out var range))
+                    range.Moved(start, end, text.Length);
+                else
+                    this._ranges.Remove(reference);
             }
             var record = this._application.UndoRecord._open;
             if (undoName == null)
@@ -237,7 +240,7 @@ namespace Microsoft.Office.Interop.Word
         }
 
         internal Items<Row> RowsOf(IEnumerable<Cell> cells) => new Items<Row>(cells
-            .GroupBy(c => c._table * 10000 + c.RowIndex)
+            .GroupBy(c => new { c._table, c.RowIndex })
             .Select(g => new Row { _document = this, _start = g.First()._start, _end = g.Last()._end + 2 })
             .ToList());
     }
@@ -283,7 +286,7 @@ namespace Microsoft.Office.Interop.Word
             this.Document = document;
             this.Start = start;
             this.End = end;
-            document._ranges.Add(this);
+            document._ranges.Add(new WeakReference<Range>(this));
         }
 
         public Document Document { get; }
