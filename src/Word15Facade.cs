@@ -316,8 +316,14 @@ namespace APEWordAddIn15
                                 _synchronizationContext.Send(() =>
                                 {
                                     _application.ScreenUpdating = false;
-                                    CopyTableContents(table, cell.RowIndex, numColumns, requiredRows);
-                                    _application.ScreenUpdating = true;
+                                    try
+                                    {
+                                        CopyTableContents(table, cell.RowIndex, numColumns, requiredRows);
+                                    }
+                                    finally
+                                    {
+                                        _application.ScreenUpdating = true;
+                                    }
                                 });
                             }
                         }

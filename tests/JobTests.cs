@@ -127,6 +127,14 @@ namespace Tests
                     Assert.Equal(new[] { FieldCode("Items:R1Amount"), FieldCode("Items:R2Amount"), answer == "Yes" ? FieldCode("Items:R3Amount") : null, null }, codes);
                     host.Document.Range(word.Cell(4, 2).Range.End + 3, word.Cell(4, 2).Range.End + 3).Select();
                 }
+
+                var merged = host.Facade.InsertTableAtCaret(4, 2);
+                host.Facade.SetColumnSpan(merged, 1, 1, 2);
+                host.Facade.MoveCaretToCell(merged, 1, 1);
+                host.DoubleClick("Items:R1Amount");
+                host.Facade.MoveCaretToCell(merged, 2, 1);
+                AddInHost.Answer("Yes", () => host.DoubleClick("Items:R2Amount"));
+                Assert.True(host.Word.ScreenUpdating);
             }
         }
 
