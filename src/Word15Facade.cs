@@ -315,14 +315,9 @@ namespace APEWordAddIn15
                                 // context, and waits for it to finish.
                                 _synchronizationContext.Send(() =>
                                 {
-                                    _application.ScreenUpdating = false;
-                                    try
+                                    using (this.BatchUpdate(null))
                                     {
                                         CopyTableContents(table, cell.RowIndex, numColumns, requiredRows);
-                                    }
-                                    finally
-                                    {
-                                        _application.ScreenUpdating = true;
                                     }
                                 });
                             }
