@@ -333,14 +333,12 @@ namespace APEWordAddIn15
 
         private void CopyTableContents(Microsoft.Office.Interop.Word.Table table, int currentRowIndex, int numberOfColumns, int requiredRows)
         {
-            DateTime start = DateTime.Now;
             // Numbering starts at 2 because the source row is R1.
             var currentRow = 2;
-            var idx = currentRowIndex;
             // The row above the start index is the template. It is copied once and then pasted for
             // every new row.
-            table.Rows[idx - 1].Range.Copy();
-            for (int i = idx; i < idx + requiredRows; i++)
+            table.Rows[currentRowIndex - 1].Range.Copy();
+            for (int i = currentRowIndex; i < currentRowIndex + requiredRows; i++)
             {
                 table.Rows[i].Range.PasteAppendTable();
                 // Removes the row that follows the pasted one, which keeps the table's row count
@@ -361,7 +359,6 @@ namespace APEWordAddIn15
                 _application.StatusBar = progress;
                 currentRow++;
             }
-            TimeSpan span = DateTime.Now - start;
             // Clears the progress text once copying is done.
             _application.StatusBar = null;
         }
