@@ -65,8 +65,7 @@ namespace APEWordAddIn15
         private string GetMergeFieldNameFromRange(Microsoft.Office.Interop.Word.Range range)
         {
             var text = range.Text;
-            var fieldName = (MergeFieldRegex.Match(text).Groups["Field"].Value ?? string.Empty).Trim();
-            return fieldName;
+            return (MergeFieldRegex.Match(text).Groups["Field"].Value ?? string.Empty).Trim();
         }
 
         /// <summary>
@@ -139,9 +138,7 @@ namespace APEWordAddIn15
                             // the paste.
                             var previousNode = this.FindApeFieldNodeFromKey(previousFieldName).Parent;
                             var parentNode = previousNode.Parent;
-                            var previousIndex = previousNode.Parent.Children.IndexOf(previousNode) + 1;
-                            var numRows = parentNode.Children.Count;
-                            var isTotalled = parentNode.HasTotals;
+                            var previousIndex = parentNode.Children.IndexOf(previousNode) + 1;
 
                             if (MessageBox.Show("Would you like to automatically increment the row numbers for your pasted cells?", "APE Assistant", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                             {
@@ -287,8 +284,7 @@ namespace APEWordAddIn15
             {
                 try
                 {
-                    var rangeCell = range;
-                    rangeCell.Expand(Microsoft.Office.Interop.Word.WdUnits.wdCell);
+                    range.Expand(Microsoft.Office.Interop.Word.WdUnits.wdCell);
                     if (range.Cells.Count == 1)
                     {
                         var table = range.Tables[1];
